@@ -82,7 +82,6 @@ namespace Unity.Netcode
         public bool IsServer { get; private set; }
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
-        public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
 
@@ -166,7 +165,7 @@ namespace Unity.Netcode
                     lock (peers) peers.Remove(m.from);
                     if (!IsServer) Shutdown();
                 }
-                else if (m.name == "") { LocalClientId = BitConverter.ToUInt64(m.data, 0); IsConnectedClient = true; }
+                else if (m.name == "") IsConnectedClient = true;
                 else if (CustomMessagingManager.handlers.TryGetValue(m.name, out var h)) h(m.from, new FastBufferReader(m.data));
             }
         }

@@ -169,11 +169,9 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public void SetFloat(string name, float value) => values[name] = value;
-        public float GetFloat(string name) => Get(name, 0f);
         public void SetColor(string name, Color value) => values[name] = value;
         public Color GetColor(string name) => Get(name, Color.white);
         public void SetTextureScale(string name, Vector2 value) => values[name + "_ST.scale"] = value;
-        public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
         public void SetTextureOffset(string name, Vector2 value) => values[name + "_ST.offset"] = value;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
