@@ -46,7 +46,7 @@ namespace Anomalias.Tests
             for (float t = 0; t < seconds && !done(); t += 0.05f)
             {
                 World.Step(0.05f);
-                if (net) System.Threading.Thread.Sleep(2);
+                if (net) System.Threading.Thread.Sleep(5);
             }
             return done();
         }

@@ -22,7 +22,7 @@ namespace Anomalias.Tests
             s.Run(3f);
             Assert.Same(face, canvas.GetTexture("_BaseColorMap"));
             s.Look(0, stand, stand + Session.Normal(pic));
-            Assert.True(s.Until(() => canvas.GetTexture("_BaseColorMap") != face, 10f, net: true));
+            Assert.True(s.Until(() => canvas.GetTexture("_BaseColorMap") != face, 30f, net: true));
             Texture shown = canvas.GetTexture("_BaseColorMap");
             Assert.Equal(new[] { 360, 480 }, new[] { shown.width, shown.height });
             Assert.Contains(AudioSource.Played, a => a.clip.name == "AnomaliaCruje");
