@@ -3,7 +3,7 @@
  * Img holds RGB floats row by row from the bottom row up, as textures keep them. FromRGBA fits a
  * face into the canvas size, Apply returns the face made wrong for a stage (the same result for
  * the same seed and stage, and each stage further gone than the one before), and ToRGBA turns an
- * image back into the raw RGBA bytes that Texture2D.LoadRawTextureData takes.
+ * image back into the raw RGBA bytes that Texture2D.SetPixelData takes.
  */
 using System;
 

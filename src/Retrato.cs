@@ -265,7 +265,7 @@ namespace Anomalias
             else if (nextPixels.Length == IW * IH * 4)
             {
                 Texture2D tex = new Texture2D(IW, IH, TextureFormat.RGBA32, true);
-                tex.LoadRawTextureData(nextPixels);
+                tex.SetPixelData(nextPixels, 0);
                 tex.Apply(true);
                 if (shownGenerated != null) Object.Destroy(shownGenerated);
                 shownGenerated = tex;

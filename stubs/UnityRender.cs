@@ -47,9 +47,10 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, px, px.Length);
         public void Apply(bool updateMipmaps = true) { }
 
-        public void LoadRawTextureData(byte[] data)
+        /// <summary>Only the top level is kept; Apply(true) would make the smaller ones from it.</summary>
+        public void SetPixelData(byte[] data, int mipLevel)
         {
-            if (data.Length < px.Length * 4) throw new ArgumentException("LoadRawTextureData: not enough data provided");
+            if (data.Length < px.Length * 4) throw new ArgumentException("SetPixelData: not enough data provided");
             for (int i = 0; i < px.Length; i++) px[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
 

@@ -25,6 +25,7 @@ namespace Anomalias.Tests
             Assert.True(s.Until(() => canvas.GetTexture("_BaseColorMap") != face, 30f, net: true));
             Texture shown = canvas.GetTexture("_BaseColorMap");
             Assert.Equal(new[] { 360, 480 }, new[] { shown.width, shown.height });
+            Assert.Contains("El retrato ha cambiado (nivel 1)", s.Log);
             Assert.Contains(AudioSource.Played, a => a.clip.name == "AnomaliaCruje");
             Assert.NotEqual(0f, GameObject.Find("Cuadro").transform.localRotation.z);
         }
