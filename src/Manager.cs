@@ -199,7 +199,7 @@ namespace Anomalias
         private static void SendAllClients(string msg, string text)
         {
             foreach (var id in NetworkManager.Singleton.ConnectedClientsIds)
-                if (id != 0) SendTo(id, msg, text);
+                if (id != NetworkManager.ServerClientId) SendTo(id, msg, text);
         }
 
         /// <summary>
