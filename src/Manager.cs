@@ -839,15 +839,15 @@ namespace Anomalias
                 {
                     var p = f[4].Split(',');
                     // Parts 0 to 2 are the wall point and 3 to 5 its normal.
-                    var go = Retrato.Create(V3(p, 0), V3(p, 3));
+                    var portrait = Retrato.Create(V3(p, 0), V3(p, 3));
                     // Kept in spawned so ClearVisuals destroys it later.
-                    if (go != null) spawned.Add(go.gameObject);
+                    if (portrait != null) spawned.Add(portrait.gameObject);
                 }
                 if (active.Contains("mensaje") && f[5].Length > 0)
                 {
                     var p = f[5].Split(',');
-                    var go = Pintada.Create(V3(p, 0), V3(p, 3));
-                    if (go != null) spawned.Add(go.gameObject);
+                    var writing = Pintada.Create(V3(p, 0), V3(p, 3));
+                    if (writing != null) spawned.Add(writing.gameObject);
                 }
                 Plugin.V("Día recibido: " + (f[2].Length > 0 ? f[2] : "(nada)"));
             }
@@ -1045,15 +1045,15 @@ namespace Anomalias
                 for (int i = 0; i < rate * 0.22f && s0 + i < data.Length; i++)
                 {
                     float t = (float)i / rate;
-                    float tonal_ = 0;
+                    float sample = 0;
                     for (int k = 0; k < tones.Length; k++)
-                        tonal_ += tonal[k] * Mathf.Exp(-t * decay[k]) * Mathf.Sin(2f * Mathf.PI * tones[k] * pitch * t);
+                        sample += tonal[k] * Mathf.Exp(-t * decay[k]) * Mathf.Sin(2f * Mathf.PI * tones[k] * pitch * t);
                     float noise = (float)(rng.NextDouble() * 2 - 1);
                     // One-pole low-pass on white noise for a soft thud.
                     lp += (noise - lp) * 0.25f;
-                    tonal_ += lp * Mathf.Exp(-t * 260f) * 1.6f; // ataque de la mano
+                    sample += lp * Mathf.Exp(-t * 260f) * 1.6f; // ataque de la mano
                     // Added rather than assigned, so overlapping hits sum.
-                    data[s0 + i] += tonal_ * gain * 0.42f;
+                    data[s0 + i] += sample * gain * 0.42f;
                 }
             }
             return data;
