@@ -106,13 +106,13 @@ namespace Anomalias
             var faces = new List<Texture2D>();
             try
             {
-                System.Type m = AccessTools.TypeByName("SharedPaintings.Manager");
-                FieldInfo sprites = m != null ? AccessTools.Field(m, "canvases") : null;
-                if (sprites == null) return faces;
-                foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(m))
+                System.Type managerType = AccessTools.TypeByName("SharedPaintings.Manager");
+                FieldInfo canvases = managerType != null ? AccessTools.Field(managerType, "canvases") : null;
+                if (canvases == null) return faces;
+                foreach (UnityEngine.Object obj in Resources.FindObjectsOfTypeAll(managerType))
                 {
-                    var cat = sprites.GetValue(obj) as IEnumerable<Texture2D>;
-                    if (cat != null) faces.AddRange(cat.Where(x => x != null));
+                    var textures = canvases.GetValue(obj) as IEnumerable<Texture2D>;
+                    if (textures != null) faces.AddRange(textures.Where(x => x != null));
                 }
             }
             catch (System.Exception e) { Plugin.V("No se pudieron leer los cuadros: " + e.Message); }
@@ -183,14 +183,13 @@ namespace Anomalias
             // Random values are drawn here, on the main thread; the worker receives only the
             // captured source, stage and seed.
             int seed = UnityEngine.Random.Range(0, int.MaxValue);
-            int st = s;
             pendingFace = target;
             preparing = true;
             // el rasterizado también en hilo
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
                 byte[] flat;
-                try { flat = PortraitFx.ToRGBA(PortraitFx.Apply(src, st, seed)); } catch { flat = null; }
+                try { flat = PortraitFx.ToRGBA(PortraitFx.Apply(src, s, seed)); } catch { flat = null; }
                 // A failure is recorded as an empty array, which Update turns into the mask.
                 nextPixels = flat ?? new byte[0];
                 preparing = false;
@@ -304,7 +303,7 @@ namespace Anomalias
                 float t0 = pos / (float)d.Length;
                 // The gap between knocks is 44100 / (10 to 155) samples, from about 285 to 4410.
                 // Knocks closer than 500 samples overlap and are summed.
-                float f = rate / (70f + 60f * Mathf.Sin(t0 * 5.3f) + (float)rnd.NextDouble() * 25f);
+                float gap = rate / (70f + 60f * Mathf.Sin(t0 * 5.3f) + (float)rnd.NextDouble() * 25f);
                 for (int j = 0; j < 500 && pos + j < d.Length; j++)
                 {
                     float t = j / (float)rate;
@@ -312,7 +311,7 @@ namespace Anomalias
                     // exp(-180t).
                     d[pos + j] += (Mathf.Sin(2f * Mathf.PI * 820 * t) * 0.6f + Mathf.Sin(2f * Mathf.PI * 340 * t)) * Mathf.Exp(-t * 180) * 0.35f;
                 }
-                pos += (int)f;
+                pos += (int)gap;
             }
             // A half-sine envelope fades the clip in and out to zero at both ends.
             for (int i = 0; i < d.Length; i++) { float t = i / (float)d.Length; d[i] *= Mathf.Sin(Mathf.PI * t); }
